@@ -55,6 +55,13 @@ namespace ObriZa.ApiSync.Tests
             Sender.Start();
         }
 
+        public void StartWithAppliedFill()
+        {
+            Start();
+            Fill("1", "buy", 1, 4500m);
+            WaitFor(() => Spool.IsFillApplied("1"));
+        }
+
         void Report(string line) { lock (Reports) Reports.Add(line); }
         public bool Reported(string prefix) { lock (Reports) return Reports.Any(r => r.StartsWith(prefix, StringComparison.Ordinal)); }
 
@@ -171,9 +178,7 @@ namespace ObriZa.ApiSync.Tests
         {
             using (var sync = new SyncHarness())
             {
-                sync.Start();
-                sync.Fill("1", "buy", 1, 100m);
-                SyncHarness.WaitFor(() => sync.Spool.IsFillApplied("1"));
+                sync.StartWithAppliedFill();
                 // The spool of this client instance is lost, and fill 1 comes back with other
                 // economics under sequence 1, which the server already applied.
                 string instance = sync.Spool.ClientInstanceId;
@@ -218,9 +223,7 @@ namespace ObriZa.ApiSync.Tests
         {
             using (var sync = new SyncHarness())
             {
-                sync.Start();
-                sync.Fill("1", "buy", 1, 4500m);
-                SyncHarness.WaitFor(() => sync.Spool.IsFillApplied("1"));
+                sync.StartWithAppliedFill();
                 sync.Journal.CaptureScreenshot("1", SyncHarness.Symbol, Png, true);
                 sync.Pump();
                 var delivery = sync.Journal.ReadDelivery(sync.Journal.Entries(1)[0].Id);
@@ -234,9 +237,7 @@ namespace ObriZa.ApiSync.Tests
         {
             using (var sync = new SyncHarness())
             {
-                sync.Start();
-                sync.Fill("1", "buy", 1, 4500m);
-                SyncHarness.WaitFor(() => sync.Spool.IsFillApplied("1"));
+                sync.StartWithAppliedFill();
                 var order = new SyncOrderSnapshot { Account = SyncHarness.Native, Symbol = SyncHarness.Symbol, OrderId = "42", Action = "Sell",
                     OrderType = "StopMarket", OrderState = "Working", Quantity = 1, StopPrice = 4490m, ObservedAtUtc = DateTime.UtcNow };
                 sync.Journal.CaptureOrder(order);
@@ -309,9 +310,7 @@ namespace ObriZa.ApiSync.Tests
         {
             using (var sync = new SyncHarness(requestsPerSecond: 2))
             {
-                sync.Start();
-                sync.Fill("1", "buy", 1, 100m);
-                SyncHarness.WaitFor(() => sync.Spool.IsFillApplied("1"));
+                sync.StartWithAppliedFill();
                 sync.Journal.CaptureNote("1", SyncHarness.Symbol, "", "first");
                 sync.Journal.CaptureNote("1", SyncHarness.Symbol, "", "second");
                 Thread.Sleep(1100);
