@@ -89,7 +89,6 @@ namespace JournalApi.Stub
             this.port = port; this.requestsPerSecond = requestsPerSecond;
         }
 
-        public int Port { get { return port; } }
         public string Origin { get { return "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture); } }
 
         public static int FreePort()
