@@ -14,6 +14,14 @@ using Xunit;
 
 namespace ObriZa.ApiSync.Tests
 {
+    /// <summary>Test-only billing: the stand-in with the named users' PRO subscription active.</summary>
+    sealed class PaidJournalApiServer : JournalApiServer
+    {
+        readonly HashSet<string> paid;
+        public PaidJournalApiServer(int port, int requestsPerSecond, params string[] paidEmails) : base(port, requestsPerSecond) { paid = new HashSet<string>(paidEmails); }
+        protected override bool IsPaid(string email) { return paid.Contains(email); }
+    }
+
     /// <summary>
     /// One paid user with one journal account on a fresh stand-in, and the chart's side: spool
     /// root, spool, journal and both senders, opened the way a Start sync opens them.
@@ -29,10 +37,9 @@ namespace ObriZa.ApiSync.Tests
 
         public SyncHarness(int requestsPerSecond = 100000)
         {
-            Server = new JournalApiServer(JournalApiServer.FreePort(), requestsPerSecond);
+            Server = new PaidJournalApiServer(JournalApiServer.FreePort(), requestsPerSecond, Email);
             Server.Start();
             Server.AddUser(Email, Secret);
-            Server.MarkPaid(Email);
             AccountId = Server.AddAccount(Email, "Main");
         }
 
@@ -115,11 +122,11 @@ namespace ObriZa.ApiSync.Tests
         [Fact]
         public void LoadAccounts_ChecksProSubscriptionCredentialsAndLabelsDestinations()
         {
-            using (var server = new JournalApiServer(JournalApiServer.FreePort()))
+            using (var server = new PaidJournalApiServer(JournalApiServer.FreePort(), 100000, "pro@example.test"))
             {
                 server.Start();
                 server.AddUser("free@example.test", "secret-1"); server.AddAccount("free@example.test", "Main");
-                server.AddUser("pro@example.test", "secret-2"); server.MarkPaid("pro@example.test");
+                server.AddUser("pro@example.test", "secret-2");
                 server.AddAccount("pro@example.test", "Main"); server.AddAccount("pro@example.test", "Main"); server.AddAccount("pro@example.test", "Swing");
                 string origin = SyncEndpointPolicy.NormalizeOrigin(server.Origin + "/", true);
                 Assert.Equal("PRO_REQUIRED", Code(() => SyncAccountDirectory.Fetch(new SyncBasicTransport(origin, true, "free@example.test", "secret-1", null, null))));
@@ -198,13 +205,15 @@ namespace ObriZa.ApiSync.Tests
             using (var sync = new SyncHarness())
             {
                 sync.Start();
+                // Server down: the fill stays unapplied, and nothing leaves before it is applied.
+                sync.Server.Stop();
                 sync.Fill("1", "buy", 1, 4500m);
                 sync.Journal.CaptureNote("1", SyncHarness.Symbol, "Entry", "Waited for the retest.");
                 sync.Journal.CaptureTags("1", SyncHarness.Symbol, new[] { "scalp", "A+" });
                 sync.Journal.CaptureTargets("1", SyncHarness.Symbol, 4490.5m, 4510.00m, "manual");
-                // Nothing leaves before the fill itself is applied.
                 sync.JournalSender.PumpOnce();
                 Assert.Equal(3, sync.Journal.PendingDeliveries().Length);
+                sync.Server.Start();
                 SyncHarness.WaitFor(() => sync.Spool.IsFillApplied("1"));
                 sync.Pump();
                 sync.Journal.CaptureTags("1", SyncHarness.Symbol, new[] { "scalp", "news" });

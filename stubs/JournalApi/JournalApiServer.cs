@@ -1,8 +1,9 @@
 /*
  * Stand-in for the journal API server, used by tests on 127.0.0.1. It serves the endpoints of the
- * wire contract from real in-memory state: users with Basic credentials and a billing flag that
- * only test code sets (MarkPaid), accounts, execution batches applied in source_sequence order,
- * trades built from applied fills, and notes, tags, images and targets stored on those trades.
+ * wire contract from real in-memory state: users with Basic credentials and a PRO check that
+ * answers unpaid (IsPaid; only a test's own subclass overrides it), accounts, execution batches
+ * applied in source_sequence order, trades built from applied fills, and notes, tags, images and
+ * targets stored on those trades.
  * Nothing is canned: every reply is derived from the requests received so far.
  */
 using System;
@@ -39,11 +40,11 @@ namespace JournalApi.Stub
         public string TargetGroup { get; internal set; }
     }
 
-    public sealed class JournalApiServer : IDisposable
+    public class JournalApiServer : IDisposable
     {
         sealed class ApiError : Exception { public readonly int Status; public readonly string Code; public ApiError(int status, string code) : base(code) { Status = status; Code = code; } }
         sealed class Reply { public int Status; public string Json; public string RetryAfter; }
-        sealed class User { public string Email, Secret; public bool Paid; public readonly List<string> Accounts = new List<string>(); public readonly Queue<long> Hits = new Queue<long>(); }
+        sealed class User { public string Email, Secret; public readonly List<string> Accounts = new List<string>(); public readonly Queue<long> Hits = new Queue<long>(); }
         sealed class Exec { public string Id, Symbol, Side, ExecutedAt, Payload; public long Seq; public decimal Quantity, Price; public readonly List<TradeState> Trades = new List<TradeState>(); }
         sealed class Position { public decimal Quantity; public TradeState Open; }
         sealed class TradeState
@@ -143,8 +144,8 @@ namespace JournalApi.Stub
             }
         }
 
-        /// <summary>Billing: the user's PRO subscription becomes active. Nothing else sets it.</summary>
-        public void MarkPaid(string email) { lock (gate) users[email].Paid = true; }
+        /// <summary>Billing stand-in: no subscription is ever active here.</summary>
+        protected virtual bool IsPaid(string email) { return false; }
 
         public Trade[] Trades(string accountId)
         {
@@ -213,7 +214,7 @@ namespace JournalApi.Stub
                 while (user.Hits.Count > 0 && now - user.Hits.Peek() >= Stopwatch.Frequency) user.Hits.Dequeue();
                 if (user.Hits.Count >= requestsPerSecond) throw new ApiError(429, "RATE_LIMITED");
                 user.Hits.Enqueue(now);
-                if (!user.Paid) throw new ApiError(403, "PRO_REQUIRED");
+                if (!IsPaid(user.Email)) throw new ApiError(403, "PRO_REQUIRED");
                 if (route == "accounts") return Accounts(user);
                 var instance = Uuid(request.Headers["X-ObriZa-Client-Instance"]);
                 if (request.Headers["X-ObriZa-Connector"] != "ninjatrader") throw new ApiError(400, "CONNECTOR_INVALID");
