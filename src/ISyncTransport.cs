@@ -19,12 +19,10 @@ namespace ObriZa.ApiSync
     public sealed class SyncConnectionException : Exception
     {
         private static readonly string[] RetryCodes = { "BUSY", "UNAVAILABLE", "JOURNAL_OBSERVATION_SCHEMA_MISMATCH", "RATE_LIMITED", "RESPONSE_BUDGET_LIMIT", "BACKLOG_LIMIT" };
-        public int StatusCode { get; private set; }
         public string Code { get; private set; }
 
         public SyncConnectionException(int statusCode, string body) : base("SYNC_CONNECTION_FAILED")
         {
-            StatusCode = statusCode;
             Code = IsProRequired(statusCode, body) ? "PRO_REQUIRED"
                 : IsDestinationConflict(statusCode, body) ? "NINJATRADER_DESTINATION_CONFLICT"
                 : statusCode == 0 ? "CONNECTION_UNAVAILABLE"
@@ -43,7 +41,7 @@ namespace ObriZa.ApiSync
         /// <summary>
         /// The body's error.code when it is a string, else null; a body that is not JSON has none.
         /// </summary>
-        private static string ErrorCode(string body)
+        internal static string ErrorCode(string body)
         {
             try
             {

@@ -97,8 +97,10 @@ namespace ObriZa.ApiSync
             }
             if (http != 200 && http != 202)
             {
+                // The transport has already reduced an error body to one of its fixed codes.
+                string code = SyncConnectionException.ErrorCode(reply.Body);
                 SetRetry("");
-                Report("SYNC HTTP REJECTED stage=" + stage + " http=" + httpText + ErrorCode(reply.Body) + " retained_batch=true");
+                Report("SYNC HTTP REJECTED stage=" + stage + " http=" + httpText + (code == null ? "" : " code=" + code) + " retained_batch=true");
                 return RejectedMilliseconds;
             }
             // A poll must echo the batch's operation id; RecordStatus checks the id form, the
@@ -134,25 +136,6 @@ namespace ObriZa.ApiSync
             SetRetry("");
             Report("SYNC STOPPED status=" + status + " operation_id=" + operationId);
             return -1;
-        }
-
-        /// <summary>
-        /// Returns " code=X" when the body's error.code is an upper-case code, else an empty string.
-        /// </summary>
-        private string ErrorCode(string body)
-        {
-            try
-            {
-                Dictionary<string, object> document = json.Deserialize<Dictionary<string, object>>(body ?? "");
-                Dictionary<string, object> error = document != null && document.ContainsKey("error") ?
-                    document["error"] as Dictionary<string, object> : null;
-                object value;
-                if (error != null && error.TryGetValue("code", out value) && value is string &&
-                    System.Text.RegularExpressions.Regex.IsMatch((string)value, "^[A-Z][A-Z0-9_]{0,63}$"))
-                    return " code=" + (string)value;
-            }
-            catch { }
-            return "";
         }
 
         private void SetRetry(string line) { lock (retryGate) retryStatus = line; }

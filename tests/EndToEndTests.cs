@@ -200,6 +200,23 @@ namespace ObriZa.ApiSync.Tests
         }
 
         [Fact]
+        public void Delivery_KeepsTheBatchWhenAnotherClientInstanceOwnsTheAccount()
+        {
+            using (var sync = new SyncHarness())
+            {
+                sync.StartWithAppliedFill();
+                // A new spool root means a new client instance for the same journal account.
+                sync.Pause();
+                Directory.Delete(sync.Root, true);
+                sync.Start();
+                sync.Fill("2", "sell", 1, 4501m);
+                SyncHarness.WaitFor(() => sync.Reported("SYNC HTTP REJECTED"));
+                Assert.True(sync.Reported("SYNC HTTP REJECTED stage=submit http=409 code=NINJATRADER_DESTINATION_CONFLICT retained_batch=true"));
+                Assert.False(sync.Spool.IsFillApplied("2"));
+            }
+        }
+
+        [Fact]
         public void Journal_DeliversNoteTagsAndManualTargetsToTheTrade()
         {
             using (var sync = new SyncHarness())

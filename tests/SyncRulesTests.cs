@@ -184,7 +184,6 @@ namespace ObriZa.ApiSync.Tests
             Assert.NotEqual(first, SyncIdentity.Resolve(root, "https://journal.example.com", "a@b.c", "Sim101", Guid.NewGuid().ToString("D")));
             var conflict = Assert.Throws<SyncConnectionException>(() => SyncIdentity.Resolve(root, "https://journal.example.com", "a@b.c", "Sim102", accountId));
             Assert.Equal("NINJATRADER_DESTINATION_CONFLICT", conflict.Code);
-            Assert.Equal(409, conflict.StatusCode);
         }
 
         [Fact]

@@ -9,14 +9,14 @@ using System.Collections.Generic;
 
 namespace NinjaTrader.Cbi
 {
-    public enum ConnectionStatus { Connected, Connecting, ConnectionLost, Disconnected }
+    public enum ConnectionStatus { Connected, Connecting }
     public enum Currency { UsDollar, Euro, BritishPound, JapaneseYen, SwissFranc, CanadianDollar, AustralianDollar }
-    public enum InstrumentType { Cfd, Forex, Future, Option, Stock }
+    public enum InstrumentType { Cfd, Future, Stock }
     public enum MarketPosition { Flat, Long, Short }
     public enum Operation { Add, Update, Remove }
     public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
-    public enum OrderType { Limit, Market, MIT, StopLimit, StopMarket }
-    public enum OrderState { Accepted, Cancelled, Filled, Initialized, PartFilled, Rejected, Submitted, TriggerPending, Working }
+    public enum OrderType { Limit, Market, StopLimit, StopMarket }
+    public enum OrderState { Accepted, Cancelled, Filled, PartFilled, Rejected, Submitted, TriggerPending, Working }
 
     public class ConnectOptions { public string Name { get; set; } }
     public class Connection { public ConnectOptions Options { get; set; } }

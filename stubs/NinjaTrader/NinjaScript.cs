@@ -9,7 +9,7 @@ using System.Windows;
 
 namespace NinjaTrader.NinjaScript
 {
-    public enum State { SetDefaults, Configure, DataLoaded, Historical, Transition, Realtime, Terminated }
+    public enum State { SetDefaults, Configure, DataLoaded, Realtime, Terminated }
 }
 
 namespace NinjaTrader.NinjaScript.Indicators
