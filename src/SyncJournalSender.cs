@@ -101,6 +101,9 @@ namespace ObriZa.ApiSync
         /// </summary>
         public int PumpOnce()
         {
+            // Cleared before the journal is read, so Run charges an exception to lastAttemptId
+            // only when this pass attempted it.
+            lastAttemptRoute = null;
             SyncJournalEntry[] entries = journal.PendingDeliveries();
             int start = Array.FindIndex(entries, entry => entry.Id == lastAttemptId);
             // With entries A, B, C and B last tried, start is 1 and offset is 2, giving the order
@@ -459,9 +462,10 @@ namespace ObriZa.ApiSync
                 try { wait = PumpOnce(); }
                 catch
                 {
-                    if (lastAttemptId != null)
-                        deferred[lastAttemptId] = DateTime.UtcNow.AddSeconds(300);
-                    ReportFailure(lastAttemptId ?? "journal", lastAttemptRoute ?? "local journal",
+                    string attempted = lastAttemptRoute != null ? lastAttemptId : null;
+                    if (attempted != null)
+                        deferred[attempted] = DateTime.UtcNow.AddSeconds(300);
+                    ReportFailure(attempted ?? "journal", lastAttemptRoute ?? "local journal",
                         "DELIVERY_EXCEPTION", false,
                         "JOURNAL NEEDS ATTENTION: one item could not be delivered; retained for retry while other evidence and fills continue.");
                 }
