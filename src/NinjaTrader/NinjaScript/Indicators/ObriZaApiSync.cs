@@ -24,7 +24,6 @@ using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.AddOns;
 using NinjaTrader.Vendor;
 using ObriZa.ApiSync;
-using ObjectModelInstrument = NinjaTrader.Cbi;
 
 namespace NinjaTrader.NinjaScript.Indicators {
 /// <summary>
@@ -624,12 +623,12 @@ public class ObriZaApiSync : Indicator {
 			finally { lock (lifecycle) --pendingScreenshots; }
 		});
 	}
-	private static string CanonicalSymbol(ObjectModelInstrument.Instrument instrument) {
+	private static string CanonicalSymbol(NinjaTrader.Cbi.Instrument instrument) {
 		if (instrument == null || instrument.MasterInstrument == null) throw new InvalidOperationException("SYNC_INSTRUMENT_MISSING");
 		string symbol = instrument.MasterInstrument.Name;
 		if (instrument.MasterInstrument.InstrumentType.ToString() == "Cfd")
 			symbol = symbol.TrimStart('@').ToUpperInvariant();
-		if (instrument.MasterInstrument.InstrumentType == ObjectModelInstrument.InstrumentType.Future)
+		if (instrument.MasterInstrument.InstrumentType == NinjaTrader.Cbi.InstrumentType.Future)
 			symbol += " " + instrument.Expiry.ToString("MM-yy", CultureInfo.InvariantCulture);
 		return symbol;
 	}
@@ -638,7 +637,7 @@ public class ObriZaApiSync : Indicator {
 	/// instrument only sets journal status, so order problems never touch fill capture.
 	/// </summary>
 	private void OnSyncOrder(object source, OrderEventArgs args, int ticket) {
-		SyncOrderSnapshot snapshot; ObjectModelInstrument.Order order;
+		SyncOrderSnapshot snapshot; NinjaTrader.Cbi.Order order;
 		try {
 			if (args == null || args.Order == null) return;
 			order = args.Order;
@@ -1492,8 +1491,8 @@ public class ObriZaApiSync : Indicator {
 			throw new InvalidOperationException("SYNC_METADATA_MISSING");
 		string currency = ObriZa.ApiSync.ExportContracts.NinjaTraderContractInfo
 			.CurrencyCode(native.Account.Denomination);
-		string assetType = master.InstrumentType == ObjectModelInstrument.InstrumentType.Future ? "future" :
-			master.InstrumentType == ObjectModelInstrument.InstrumentType.Stock ? "stock" :
+		string assetType = master.InstrumentType == NinjaTrader.Cbi.InstrumentType.Future ? "future" :
+			master.InstrumentType == NinjaTrader.Cbi.InstrumentType.Stock ? "stock" :
 			master.InstrumentType.ToString() == "Cfd" ? "cfd" : null;
 		if (assetType == null || (assetType != "cfd" && master.Currency != Currency.UsDollar))
 			throw new InvalidOperationException("SYNC_INSTRUMENT_UNSUPPORTED");
