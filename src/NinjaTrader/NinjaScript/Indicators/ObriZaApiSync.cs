@@ -409,7 +409,7 @@ public class ObriZaApiSync : Indicator {
 		setupWindow = new ObriZa.ApiSync.SyncSetupWindow(email, secret, nativeName, nativeNames,
 			origin, LoadSetupAccounts, StartFromSetup, PauseFromSetup, AutoScreenshots, SetAutoScreenshots, AutoSyncTargets, SetAutoTargets);
 		setupWindow.ConfigureRememberSignIn(RememberSignIn, SetRememberSignIn, ForgetFromSetup, CancelPendingResume);
-		setupWindow.ConfigureDiagnostics(SyncDiagnostics.Shared.FolderPath, "3.0.2",
+		setupWindow.ConfigureDiagnostics(SyncDiagnostics.Shared.FolderPath, SyncDiagnostics.Build,
 			OpenLogs, CopyDiagnostics);
 		if (ChartControl != null) setupWindow.Owner = Window.GetWindow(ChartControl);
 		// Clearing the field makes the next click build a new window instead of activating a
@@ -1831,7 +1831,7 @@ public class ObriZaApiSync : Indicator {
 		try {
 			string text;
 			lock (lifecycle) text =
-				"ObriZa NinjaTrader build=3.0.2\nUTC=" + DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) +
+				"ObriZa NinjaTrader build=" + SyncDiagnostics.Build + "\nUTC=" + DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) +
 				"\nsession=" + diagnosticSession + "\nLog folder=" + SyncDiagnostics.Shared.FolderPath +
 				"\nLog file=" + SyncDiagnostics.Shared.FilePath + "\n" + SyncDiagnostics.Shared.FailureStatus +
 				"\n" + SyncDiagnostics.Sanitize(deliveryStatus) +
