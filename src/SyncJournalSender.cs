@@ -163,7 +163,7 @@ namespace ObriZa.ApiSync
                         !lookupEnvelope.TryGetValue("execution_targets", out lookupTargetsValue) ||
                         !(lookupTargetsValue is System.Collections.IEnumerable) || lookupTargetsValue is string)
                         throw new InvalidOperationException("JOURNAL_TARGET_RESPONSE_INVALID");
-                    object[] returnedTargets = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)lookupTargetsValue));
+                    object[] returnedTargets = ((System.Collections.IEnumerable)lookupTargetsValue).Cast<object>().ToArray();
                     // Exactly one target is expected because the request names a single execution
                     // id; zero or several targets count as invalid.
                     Dictionary<string, object> target = returnedTargets.Length == 1 ? returnedTargets[0] as Dictionary<string, object> : null;
@@ -172,9 +172,8 @@ namespace ObriZa.ApiSync
                         !target.ContainsKey("resolution") || !target.ContainsKey("trade_refs") ||
                         !(target["trade_refs"] is System.Collections.IEnumerable) || target["trade_refs"] is string)
                         throw new InvalidOperationException("JOURNAL_TARGET_RESPONSE_INVALID");
-                    object[] refsValue = System.Linq.Enumerable.ToArray(
-                        System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)target["trade_refs"]));
-                    if (System.Linq.Enumerable.Any(refsValue, r => !(r is string))) throw new InvalidOperationException("JOURNAL_TARGET_RESPONSE_INVALID");
+                    object[] refsValue = ((System.Collections.IEnumerable)target["trade_refs"]).Cast<object>().ToArray();
+                    if (refsValue.Any(r => !(r is string))) throw new InvalidOperationException("JOURNAL_TARGET_RESPONSE_INVALID");
                     object latestRef = null;
                     // latest_trade_ref is used only when the entry prefers the latest trade; a
                     // missing or null value then counts as absent, while a non-string or a value
@@ -183,7 +182,7 @@ namespace ObriZa.ApiSync
                         target.TryGetValue("latest_trade_ref", out latestRef);
                     if (!hasLatestRef) latestRef = null;
                     if (hasLatestRef && latestRef != null &&
-                        (!(latestRef is string) || !System.Linq.Enumerable.Contains(refsValue, latestRef)))
+                        (!(latestRef is string) || !refsValue.Contains(latestRef)))
                         throw new InvalidOperationException("JOURNAL_TARGET_RESPONSE_INVALID");
                     // A resolved target with several trades uses the latest ref if there is one.
                     // Otherwise the choices are stored and reported, with no deferral; the next
@@ -196,7 +195,7 @@ namespace ObriZa.ApiSync
                         }
                         else
                         {
-                        journal.RecordTradeChoices(entry.Id, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<string>(refsValue)));
+                        journal.RecordTradeChoices(entry.Id, refsValue.Cast<string>().ToArray());
                         ReportFailure(entry.Id, LookupRoute, "TARGET_AMBIGUOUS", false,
                             "JOURNAL PENDING: execution target ambiguous; choose its trade in the Journal window.");
                         return 1000;
@@ -264,9 +263,8 @@ namespace ObriZa.ApiSync
                         (!(changed is int) && !(changed is long)) ||
                         Convert.ToInt64(changed, CultureInfo.InvariantCulture) < 0L ||
                         Convert.ToInt64(changed, CultureInfo.InvariantCulture) > entry.Tags.Length ||
-                        !receipt.ContainsKey("tags") || !System.Linq.Enumerable.SequenceEqual(
-                            System.Linq.Enumerable.OrderBy((IEnumerable<string>)SyncJournal.ReadTags(receipt["tags"]), t => t, StringComparer.Ordinal),
-                            System.Linq.Enumerable.OrderBy(entry.Tags, t => t, StringComparer.Ordinal)))
+                        !receipt.ContainsKey("tags") || !SyncJournal.ReadTags(receipt["tags"]).OrderBy(t => t, StringComparer.Ordinal)
+                            .SequenceEqual(entry.Tags.OrderBy(t => t, StringComparer.Ordinal)))
                         throw new InvalidOperationException("JOURNAL_RECEIPT_INVALID");
                     receiptKey = (string)payload["trade_ref"];
                 }
