@@ -61,8 +61,7 @@ namespace ObriZa.ApiSync.ExportContracts
                 case "TurkeyLira": return "TRY";
                 default:
                     string[] codes = "USD EUR GBP AUD CAD CHF JPY HKD SGD NZD SEK NOK DKK ZAR INR CNH CNY MXN PLN CZK HUF TRY".Split(' ');
-                    int index = Array.IndexOf(codes, code);
-                    if (index >= 0) return code;
+                    if (Array.IndexOf(codes, code) >= 0) return code;
                     throw new InvalidOperationException("SYNC_CURRENCY_UNSUPPORTED");
             }
         }
