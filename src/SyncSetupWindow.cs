@@ -121,12 +121,12 @@ namespace ObriZa.ApiSync {
 		public SyncSetupWindow(string email, string secret, string nativeAccountName,
 				string[] nativeAccounts, string origin,
 				Action<string,string,string> load, Action<string> start, Action pause) :
-			this(email, secret, nativeAccountName, nativeAccounts, origin, load, start, pause, false, (Action<bool>)null, false, (Action<bool>)null) {}
+			this(email, secret, nativeAccountName, nativeAccounts, origin, load, start, pause, false, null, false, null) {}
 		public SyncSetupWindow(string email, string secret, string nativeAccountName,
 				string[] nativeAccounts, string origin,
 				Action<string,string,string> load, Action<string> start, Action pause,
 				bool autoScreenshots, Action<bool> setAutoScreenshots) :
-			this(email, secret, nativeAccountName, nativeAccounts, origin, load, start, pause, autoScreenshots, setAutoScreenshots, false, (Action<bool>)null) {}
+			this(email, secret, nativeAccountName, nativeAccounts, origin, load, start, pause, autoScreenshots, setAutoScreenshots, false, null) {}
 		public SyncSetupWindow(string email, string secret, string nativeAccountName,
 				string[] nativeAccounts, string origin,
 				Action<string,string,string> load, Action<string> start, Action pause,
