@@ -65,7 +65,7 @@ namespace ObriZa.ApiSync
             // for images, is rejected too.
             if (!accountDiscovery && !mutations && !status && !executionTargets || !accountDiscovery && (instance == null || account == null) ||
                 mutations && string.IsNullOrEmpty(idempotencyKey) || status && body != null ||
-                (mutations || accountDiscovery || executionTargets) && body == null || body != null && body.Length > (images ? MaximumImageRequestBytes : 1048576))
+                (mutations || accountDiscovery || executionTargets) && body == null || body != null && body.Length > (images ? MaximumImageRequestBytes : SyncSpool.MaximumRequestBytes))
                 throw new InvalidOperationException("SYNC_REQUEST_INVALID");
             if (mutations) SyncIdentity.CanonicalUuid(idempotencyKey);
             // The import id in a status path must be a canonical lowercase GUID, not just any 36
