@@ -1,5 +1,5 @@
 /*
- * Server-free rules the sync jobs rest on: endpoint and settings checks, contract metadata,
+ * Server-free rules that capture and delivery rest on: endpoint and settings checks, contract metadata,
  * the durable spool, identity mapping, sanitized diagnostics, bracket detection, order
  * snapshots and saved profiles. Each test works in its own temp directory and removes it.
  */
