@@ -1351,13 +1351,13 @@ public class ObriZaApiSync : Indicator {
 						journal = new SyncJournal(spool.Root, journalMegabytes);
 						journalSender = new SyncJournalSender(journal, spool, new SyncBasicTransport(
 							normalized, allowHttp, email, secret, identity, selected.AccountId),
-							new Action<string>(Status), new Action<string>(WriteDiagnostic));
+							Status, WriteDiagnostic);
 						journalStatus = "Journal ready. Use Notes, SL/TP or the camera button to send to ObriZa.";
 					} catch { Status("JOURNAL NEEDS ATTENTION: cannot open evidence storage; fill sync continues. Preserve the journal directory."); }
 					stage = "SENDER_START";
 					sender = new SyncSender(spool, new SyncBasicTransport(normalized, allowHttp, email,
-						secret, identity, selected.AccountId), new Action<string>(Status),
-						new Action<string>(WriteDiagnostic));
+						secret, identity, selected.AccountId), Status,
+						WriteDiagnostic);
 					nativeAccount = natives[0]; armedAccount = nt;
 					// recovering is set before the execution handler is subscribed, so live fills
 					// during recovery go to the buffer.
